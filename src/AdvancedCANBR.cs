@@ -439,7 +439,7 @@ namespace CANModuleSetting
             {
                 this.Tx_TargetCANBR.Text = this.TargetCANBR;
                 this.DTCANBR.Rows.Clear();
-                if (this.ModuleName.Contains("tM"))
+                if (this.ModuleName.Contains("tM") || (this.FWver >= 3.9))
                 {
                     this.tM_7530_CalculateCANBR(Convert.ToDouble(this.Tx_TargetCANBR.Text));
                     this.DTCANBR.DefaultView.Sort = "SampleRatio DESC";
