@@ -24,15 +24,17 @@ namespace CANModuleSetting
 
         private void Btn_AdvancedCANBR_Click(object sender, EventArgs e)
         {
-            AdvancedCANBR advancedCANBR = new AdvancedCANBR();
             double.TryParse(this.Tx_FWver.Text, out this._FWver);
-            advancedCANBR.ModuleName = this.Tx_ModuleName.Text;
-            advancedCANBR.TargetCANBR = this.Tx_CANBR.Text;
-            advancedCANBR.ShowDialog();
-            if (advancedCANBR.UsingUDBR)
+            using (AdvancedCANBR advancedCANBR = new AdvancedCANBR())
             {
-                this.Tx_CANBR.Text = advancedCANBR.TargetCANBR;
-                this.Tx_UDBR.Text = advancedCANBR.RealCANBR + " bps, Register " + advancedCANBR.RegisterValue;
+                advancedCANBR.ModuleName = this.Tx_ModuleName.Text;
+                advancedCANBR.TargetCANBR = this.Tx_CANBR.Text;
+                advancedCANBR.ShowDialog();
+                if (advancedCANBR.UsingUDBR)
+                {
+                    this.Tx_CANBR.Text = advancedCANBR.TargetCANBR;
+                    this.Tx_UDBR.Text = advancedCANBR.RealCANBR + " bps, Register " + advancedCANBR.RegisterValue;
+                }
             }
         }
 
