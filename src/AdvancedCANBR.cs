@@ -57,6 +57,10 @@ namespace CANModuleSetting
 
         private void Btn_Calculated_Click(object sender, EventArgs e)
         {
+            if (this.Tx_TargetCANBR.Text == string.Empty)
+            {
+                this.Tx_TargetCANBR.Text = "0";
+            }
             if (this.ModuleName == "I-7530-FT")
             {
                 if (Convert.ToUInt32(this.Tx_TargetCANBR.Text) > 0x1e848)

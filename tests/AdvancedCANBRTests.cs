@@ -72,7 +72,7 @@ namespace CANModuleSetting.Tests
         }
 
         [Fact]
-        public void FTRefusesAboveItsMaximumAndZeroChangesNothing()
+        public void FTRefusesAboveItsMaximumAndZeroOrEmptyChangesNothing()
         {
             Open("I-7530-FT", "1.0", "10000", delegate (AdvancedCANBR dialog, DataGridView grid)
             {
@@ -80,6 +80,8 @@ namespace CANModuleSetting.Tests
                 Assert.Equal(1, Calculate(dialog, "250000"));
                 Assert.Equal(before, Rates(grid, false));
                 Assert.Equal(0, Calculate(dialog, "0"));
+                Assert.Equal(before, Rates(grid, false));
+                Assert.Equal(0, Calculate(dialog, ""));
                 Assert.Equal(before, Rates(grid, false));
                 Assert.Equal(1, Calculate(dialog, "125000"));
                 Assert.All(Rates(grid, false), rate => Assert.Equal(125000, rate));
