@@ -38,6 +38,11 @@ namespace CANModuleSetting
             }
         }
 
+        private void Tx_CANBR_KeyPress(object sender, KeyPressEventArgs e)
+        {
+            e.Handled = "0123456789\b".IndexOf(e.KeyChar) < 0;
+        }
+
         private void InitializeComponent()
         {
             this.label1 = new Label();
@@ -77,6 +82,7 @@ namespace CANModuleSetting
             this.Tx_CANBR.Name = "Tx_CANBR";
             this.Tx_CANBR.Size = new Size(120, 22);
             this.Tx_CANBR.TabIndex = 5;
+            this.Tx_CANBR.KeyPress += new KeyPressEventHandler(this.Tx_CANBR_KeyPress);
             this.Btn_AdvancedCANBR.Location = new Point(8, 102);
             this.Btn_AdvancedCANBR.Name = "Btn_AdvancedCANBR";
             this.Btn_AdvancedCANBR.Size = new Size(262, 28);

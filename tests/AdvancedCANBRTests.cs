@@ -89,15 +89,17 @@ namespace CANModuleSetting.Tests
         }
 
         [Fact]
-        public void TargetBoxTakesDigitsOnly()
+        public void BaudRateBoxesTakeDigitsOnly()
         {
-            TextBox box = Find<TextBox>(new AdvancedCANBR(), "Tx_TargetCANBR");
-            KeyPressEventArgs letter = new KeyPressEventArgs('a');
-            KeyPressEventArgs digit = new KeyPressEventArgs('7');
-            Raise(box, "OnKeyPress", letter);
-            Raise(box, "OnKeyPress", digit);
-            Assert.True(letter.Handled);
-            Assert.False(digit.Handled);
+            foreach (TextBox box in new TextBox[] { Find<TextBox>(new AdvancedCANBR(), "Tx_TargetCANBR"), Find<TextBox>(new UC_CANConfiguration(), "Tx_CANBR") })
+            {
+                KeyPressEventArgs letter = new KeyPressEventArgs('a');
+                KeyPressEventArgs digit = new KeyPressEventArgs('7');
+                Raise(box, "OnKeyPress", letter);
+                Raise(box, "OnKeyPress", digit);
+                Assert.True(letter.Handled);
+                Assert.False(digit.Handled);
+            }
         }
 
         private static int Answer(string button, Action action)
