@@ -41,7 +41,7 @@ namespace CANModuleSetting
 
         private void AdvancedCANBR_Load(object sender, EventArgs e)
         {
-            this.DefauleValue();
+            this.DefaultValue();
             this.FWver = Form1.UC_CANConfiguration.FWver;
             base.Shown += new EventHandler(this.AdvancedCANBR_Shown);
         }
@@ -107,7 +107,7 @@ namespace CANModuleSetting
             }
         }
 
-        private void DefauleValue()
+        private void DefaultValue()
         {
             this.RegisterValue = string.Empty;
             this.Tx_TargetCANBR.Text = 0.ToString();
