@@ -63,7 +63,7 @@ namespace CANModuleSetting
             }
             if (this.ModuleName == "I-7530-FT")
             {
-                if (Convert.ToUInt32(this.Tx_TargetCANBR.Text) > 0x1e848)
+                if (Convert.ToUInt32(this.Tx_TargetCANBR.Text) > 125000)
                 {
                     MessageBox.Show("I-7530-FT Max. CAN baud rate is 125K");
                     return;
@@ -167,15 +167,15 @@ namespace CANModuleSetting
                 num4 = 0.0;
                 num = 10000000.0;
             }
-            num5 = Convert.ToByte((int)((_CANBR1 & 126) >> 1));
+            num5 = Convert.ToByte((_CANBR1 & 126) >> 1);
             num5 += 1.0;
-            num6 = Convert.ToByte((int)((_CANBR2 & 15) >> 1));
+            num6 = Convert.ToByte((_CANBR2 & 15) >> 1);
             num6 += 1.0;
-            num9 = Convert.ToByte((int)((_CANBR2 & 240) >> 5));
+            num9 = Convert.ToByte((_CANBR2 & 240) >> 5);
             num9 += 1.0;
-            num7 = Convert.ToByte((int)((_CANBR3 & 15) >> 1));
+            num7 = Convert.ToByte((_CANBR3 & 15) >> 1);
             num7 += 1.0;
-            num8 = Convert.ToByte((int)((_CANBR3 & 240) >> 4));
+            num8 = Convert.ToByte((_CANBR3 & 240) >> 4);
             num8 += 1.0;
             num3 = ((num6 + num7) + num8) + 1.0;
             num10 = (1.0 - (num8 / num3)) * 100.0;
@@ -245,9 +245,9 @@ namespace CANModuleSetting
                                                 {
                                                     num11 = 1;
                                                 }
-                                                num12 = Convert.ToByte((byte)((Convert.ToByte((double)(num5 - 1.0)) << 1) & 0xff));
-                                                num13 = Convert.ToByte((byte)(((Convert.ToByte((double)(num9 - 1.0)) << 5) + (Convert.ToByte((double)(num6 - 1.0)) << 1)) & 0xff));
-                                                num14 = Convert.ToByte((byte)(((Convert.ToByte((double)(num8 - 1.0)) << 4) + (Convert.ToByte((double)(num7 - 1.0)) << 1)) & 0xff));
+                                                num12 = Convert.ToByte((Convert.ToByte(num5 - 1.0) << 1) & 0xff);
+                                                num13 = Convert.ToByte(((Convert.ToByte(num9 - 1.0) << 5) + (Convert.ToByte(num6 - 1.0) << 1)) & 0xff);
+                                                num14 = Convert.ToByte(((Convert.ToByte(num8 - 1.0) << 4) + (Convert.ToByte(num7 - 1.0) << 1)) & 0xff);
                                                 this.I_7530s_CalculateCANBR(num11, num12, num13, num14);
                                             }
                                             num7 -= 1.0;
@@ -263,13 +263,13 @@ namespace CANModuleSetting
                 }
                 else
                 {
-                    num2 = Math.Round((double)(num / _CANBR));
+                    num2 = Math.Round(num / _CANBR);
                     num5 = 1.0;
                     while (num5 < 65.0)
                     {
                         if (((num2 / num5) >= 8.0) && ((num2 / num5) <= 25.0))
                         {
-                            num3 = Math.Round((double)(num2 / num5));
+                            num3 = Math.Round(num2 / num5);
                             num9 = 1.0;
                             while (num9 < 5.0)
                             {
@@ -295,9 +295,9 @@ namespace CANModuleSetting
                                                 {
                                                     num11 = 1;
                                                 }
-                                                num12 = Convert.ToByte((byte)((Convert.ToByte((double)(num5 - 1.0)) << 1) & 0xff));
-                                                num13 = Convert.ToByte((byte)(((Convert.ToByte((double)(num9 - 1.0)) << 5) + (Convert.ToByte((double)(num6 - 1.0)) << 1)) & 0xff));
-                                                num14 = Convert.ToByte((byte)(((Convert.ToByte((double)(num8 - 1.0)) << 4) + (Convert.ToByte((double)(num7 - 1.0)) << 1)) & 0xff));
+                                                num12 = Convert.ToByte((Convert.ToByte(num5 - 1.0) << 1) & 0xff);
+                                                num13 = Convert.ToByte(((Convert.ToByte(num9 - 1.0) << 5) + (Convert.ToByte(num6 - 1.0) << 1)) & 0xff);
+                                                num14 = Convert.ToByte(((Convert.ToByte(num8 - 1.0) << 4) + (Convert.ToByte(num7 - 1.0) << 1)) & 0xff);
                                                 this.I_7530s_CalculateCANBR(num11, num12, num13, num14);
                                             }
                                             num7 -= 1.0;
@@ -469,7 +469,7 @@ namespace CANModuleSetting
             uint num = (Convert.ToUInt32(_CANBR0) << 8) + Convert.ToUInt32(_CANBR1);
             num = (num << 8) + Convert.ToUInt32(_CANBR2);
             num = (num << 8) + Convert.ToUInt32(_CANBR3);
-            double num2 = 4.8E+07;
+            double num2 = 48000000.0;
             double num3 = 6.0;
             double num4 = 0.0;
             double num5 = 0.0;
@@ -481,24 +481,24 @@ namespace CANModuleSetting
             double num11 = 0.0;
             double num12 = 0.0;
             uint num13 = num;
-            num9 = (num13 & 0x3f) + 1L;
+            num9 = (num13 & 0x3f) + 1;
             num13 = num >> 6;
-            num10 = (num13 & 3L) + 1L;
+            num10 = (num13 & 3) + 1;
             num13 = num >> 8;
-            num4 = (num13 & 15L) + 1L;
+            num4 = (num13 & 15) + 1;
             num13 = num >> 12;
-            num5 = (num13 & 7L) + 1L;
+            num5 = (num13 & 7) + 1;
             num6 = num4 + num5;
-            num11 = Math.Round((double)((1.0 - (num5 / num6)) * 100.0), 2);
+            num11 = Math.Round((1.0 - (num5 / num6)) * 100.0, 2);
             num6 += 1.0;
             num7 = num6 * num9;
-            num12 = Math.Floor((double)(num2 / num3 / num7));
+            num12 = Math.Floor(num2 / num3 / num7);
             this.DTCANBR.Rows.Add(new object[] { num12, num11, num10, "Selected", num.ToString("X8") });
         }
 
         private void tM_7530_CalculateCANBR(double _CANBR)
         {
-            double num = 4.8E+07;
+            double num = 48000000.0;
             double num2 = 6.0;
             double num3 = 0.0;
             double num4 = 0.0;
@@ -512,7 +512,7 @@ namespace CANModuleSetting
             num7 = _CANBR;
             if (num7 != 0.0)
             {
-                num6 = Math.Floor((double)(num / num7 / num2));
+                num6 = Math.Floor(num / num7 / num2);
                 num8 = 1.0;
                 while (num8 < 32.0)
                 {
@@ -524,7 +524,7 @@ namespace CANModuleSetting
                         }
                         num5 = num6 / num8;
                         num5 -= 1.0;
-                        num3 = Math.Ceiling((double)(num5 / 2.0));
+                        num3 = Math.Ceiling(num5 / 2.0);
                         for (int i = 0; i < (num5 - 1.0); i++)
                         {
                             if (((num3 + i) < 17.0) && ((num3 + i) > 1.0))
@@ -542,7 +542,7 @@ namespace CANModuleSetting
                                         num11 = (num11 << 12) + (((Convert.ToUInt32(num3 + i) - 1) & 15) << 8);
                                         num11 += ((Convert.ToUInt32(num10) - 1) & 3) << 6;
                                         num11 += ((Convert.ToUInt32(num8) - 1) & 0x3f);
-                                        this.tM_7530_CalculateCANBR(0, 0, Convert.ToByte((uint)((num11 >> 8) & 0xff)), Convert.ToByte((uint)(num11 & 0xff)));
+                                        this.tM_7530_CalculateCANBR(0, 0, Convert.ToByte((num11 >> 8) & 0xff), Convert.ToByte(num11 & 0xff));
                                         num10 += 1.0;
                                         num13++;
                                     }
@@ -561,7 +561,7 @@ namespace CANModuleSetting
 
         private void tM_7530_CalculateCANBR2(double _CANBR)
         {
-            double num = 4.8E+07;
+            double num = 48000000.0;
             double num2 = 6.0;
             double num3 = 0.0;
             double num4 = 0.0;
@@ -575,7 +575,7 @@ namespace CANModuleSetting
             num7 = _CANBR;
             if (num7 != 0.0)
             {
-                num6 = Math.Floor((double)(num / num7 / num2));
+                num6 = Math.Floor(num / num7 / num2);
                 num8 = 1.0;
                 while (num8 < 32.0)
                 {
@@ -587,7 +587,7 @@ namespace CANModuleSetting
                         }
                         num5 = num6 / num8;
                         num5 -= 1.0;
-                        num3 = Math.Ceiling((double)(num5 / 2.0));
+                        num3 = Math.Ceiling(num5 / 2.0);
                         for (int i = 0; i < (num5 - 1.0); i++)
                         {
                             if (((num3 + i) < 17.0) && ((num3 + i) > 1.0))
@@ -604,7 +604,7 @@ namespace CANModuleSetting
                                         num11 = (num11 << 12) + (((Convert.ToUInt32(num3 + i) - 1) & 15) << 8);
                                         num11 += ((Convert.ToUInt32(num10) - 1) & 3) << 6;
                                         num11 += ((Convert.ToUInt32(num8) - 1) & 0x3f);
-                                        this.tM_7530_CalculateCANBR(0, 0, Convert.ToByte((uint)((num11 >> 8) & 0xff)), Convert.ToByte((uint)(num11 & 0xff)));
+                                        this.tM_7530_CalculateCANBR(0, 0, Convert.ToByte((num11 >> 8) & 0xff), Convert.ToByte(num11 & 0xff));
                                         num10 += 1.0;
                                         num13++;
                                     }
