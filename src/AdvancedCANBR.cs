@@ -148,9 +148,7 @@ namespace CANModuleSetting
         private void I_7530s_CalculateCANBR(byte _CANBR0, byte _CANBR1, byte _CANBR2, byte _CANBR3)
         {
             double num = 0.0;
-            double num2 = 0.0;
             double num3 = 0.0;
-            double num4 = 0.0;
             double num5 = 0.0;
             double num6 = 0.0;
             double num7 = 0.0;
@@ -159,12 +157,10 @@ namespace CANModuleSetting
             double num10 = 0.0;
             if (Convert.ToDouble(_CANBR0) > 0.0)
             {
-                num4 = 1.0;
                 num = 20000000.0;
             }
             else
             {
-                num4 = 0.0;
                 num = 10000000.0;
             }
             num5 = Convert.ToByte((_CANBR1 & 126) >> 1);
@@ -193,12 +189,10 @@ namespace CANModuleSetting
             double num7 = 0.0;
             double num8 = 0.0;
             double num9 = 0.0;
-            double num10 = 0.0;
             byte num11 = 0;
             byte num12 = 0;
             byte num13 = 0;
             byte num14 = 0;
-            byte num15 = 0;
             if (_CANBR != 0.0)
             {
                 if (_CANBR < 12000.0)
@@ -228,7 +222,6 @@ namespace CANModuleSetting
                                 {
                                     if ((num8 - num9) >= 0.0)
                                     {
-                                        num10 = 1.0 - (num8 / num3);
                                         num7 = 8.0;
                                         while (num7 > 0.0)
                                         {
@@ -278,7 +271,6 @@ namespace CANModuleSetting
                                 {
                                     if ((num8 - num9) >= 0.0)
                                     {
-                                        num10 = 1.0 - (num8 / num3);
                                         num7 = 8.0;
                                         while (num7 > 0.0)
                                         {
@@ -475,19 +467,14 @@ namespace CANModuleSetting
             double num5 = 0.0;
             double num6 = 0.0;
             double num7 = 0.0;
-            double num8 = 0.0;
             double num9 = 0.0;
             double num10 = 0.0;
             double num11 = 0.0;
             double num12 = 0.0;
-            uint num13 = num;
-            num9 = (num13 & 0x3f) + 1;
-            num13 = num >> 6;
-            num10 = (num13 & 3) + 1;
-            num13 = num >> 8;
-            num4 = (num13 & 15) + 1;
-            num13 = num >> 12;
-            num5 = (num13 & 7) + 1;
+            num9 = (num & 0x3f) + 1;
+            num10 = ((num >> 6) & 3) + 1;
+            num4 = ((num >> 8) & 15) + 1;
+            num5 = ((num >> 12) & 7) + 1;
             num6 = num4 + num5;
             num11 = Math.Round((1.0 - (num5 / num6)) * 100.0, 2);
             num6 += 1.0;
@@ -504,15 +491,12 @@ namespace CANModuleSetting
             double num4 = 0.0;
             double num5 = 0.0;
             double num6 = 0.0;
-            double num7 = 0.0;
             double num8 = 1.0;
-            double num9 = 0.0;
             double num10 = 0.0;
             uint num11 = 0;
-            num7 = _CANBR;
-            if (num7 != 0.0)
+            if (_CANBR != 0.0)
             {
-                num6 = Math.Floor(num / num7 / num2);
+                num6 = Math.Floor(num / _CANBR / num2);
                 num8 = 1.0;
                 while (num8 < 32.0)
                 {
@@ -531,7 +515,6 @@ namespace CANModuleSetting
                             {
                                 Console.WriteLine("--");
                                 num4 = num5 - (num3 + i);
-                                num9 = 1.0 - (num4 / num5);
                                 if (num4 < 9.0)
                                 {
                                     num10 = 1.0;
@@ -567,15 +550,12 @@ namespace CANModuleSetting
             double num4 = 0.0;
             double num5 = 0.0;
             double num6 = 0.0;
-            double num7 = 0.0;
             double num8 = 1.0;
-            double num9 = 0.0;
             double num10 = 0.0;
             uint num11 = 0;
-            num7 = _CANBR;
-            if (num7 != 0.0)
+            if (_CANBR != 0.0)
             {
-                num6 = Math.Floor(num / num7 / num2);
+                num6 = Math.Floor(num / _CANBR / num2);
                 num8 = 1.0;
                 while (num8 < 32.0)
                 {
@@ -593,7 +573,6 @@ namespace CANModuleSetting
                             if (((num3 + i) < 17.0) && ((num3 + i) > 1.0))
                             {
                                 num4 = num5 - (num3 + i);
-                                num9 = 1.0 - (num4 / num5);
                                 if ((num4 < 9.0) && (num4 >= 1.0))
                                 {
                                     num10 = 1.0;
