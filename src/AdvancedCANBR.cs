@@ -147,160 +147,160 @@ namespace CANModuleSetting
 
         private void I_7530s_CalculateCANBR(byte _CANBR0, byte _CANBR1, byte _CANBR2, byte _CANBR3)
         {
-            double num = 0.0;
-            double num3 = 0.0;
-            double num5 = 0.0;
-            double num6 = 0.0;
-            double num7 = 0.0;
-            double num8 = 0.0;
-            double num9 = 0.0;
-            double num10 = 0.0;
+            double clock = 0.0;
+            double timeQuanta = 0.0;
+            double prescaler = 0.0;
+            double propagationSegment = 0.0;
+            double phaseSegment1 = 0.0;
+            double phaseSegment2 = 0.0;
+            double sjw = 0.0;
+            double samplePoint = 0.0;
             if (Convert.ToDouble(_CANBR0) > 0.0)
             {
-                num = 20000000.0;
+                clock = 20000000.0;
             }
             else
             {
-                num = 10000000.0;
+                clock = 10000000.0;
             }
-            num5 = Convert.ToByte((_CANBR1 & 126) >> 1);
-            num5 += 1.0;
-            num6 = Convert.ToByte((_CANBR2 & 15) >> 1);
-            num6 += 1.0;
-            num9 = Convert.ToByte((_CANBR2 & 240) >> 5);
-            num9 += 1.0;
-            num7 = Convert.ToByte((_CANBR3 & 15) >> 1);
-            num7 += 1.0;
-            num8 = Convert.ToByte((_CANBR3 & 240) >> 4);
-            num8 += 1.0;
-            num3 = ((num6 + num7) + num8) + 1.0;
-            num10 = (1.0 - (num8 / num3)) * 100.0;
-            this.DTCANBR.Rows.Add(new object[] { (num / (num3 * num5)).ToString(), num10, num9 - 1.0, "Selected", _CANBR0.ToString("X2") + _CANBR1.ToString("X2") + _CANBR2.ToString("X2") + _CANBR3.ToString("X2") });
+            prescaler = Convert.ToByte((_CANBR1 & 126) >> 1);
+            prescaler += 1.0;
+            propagationSegment = Convert.ToByte((_CANBR2 & 15) >> 1);
+            propagationSegment += 1.0;
+            sjw = Convert.ToByte((_CANBR2 & 240) >> 5);
+            sjw += 1.0;
+            phaseSegment1 = Convert.ToByte((_CANBR3 & 15) >> 1);
+            phaseSegment1 += 1.0;
+            phaseSegment2 = Convert.ToByte((_CANBR3 & 240) >> 4);
+            phaseSegment2 += 1.0;
+            timeQuanta = ((propagationSegment + phaseSegment1) + phaseSegment2) + 1.0;
+            samplePoint = (1.0 - (phaseSegment2 / timeQuanta)) * 100.0;
+            this.DTCANBR.Rows.Add(new object[] { (clock / (timeQuanta * prescaler)).ToString(), samplePoint, sjw - 1.0, "Selected", _CANBR0.ToString("X2") + _CANBR1.ToString("X2") + _CANBR2.ToString("X2") + _CANBR3.ToString("X2") });
         }
 
         private void I_7530s_CalculateCANBR(double _CANBR)
         {
-            double num = 0.0;
-            double num2 = 0.0;
-            double num3 = 0.0;
-            double num4 = 0.0;
-            double num5 = 0.0;
-            double num6 = 0.0;
-            double num7 = 0.0;
-            double num8 = 0.0;
-            double num9 = 0.0;
-            byte num11 = 0;
-            byte num12 = 0;
-            byte num13 = 0;
-            byte num14 = 0;
+            double clock = 0.0;
+            double clocksPerBit = 0.0;
+            double timeQuanta = 0.0;
+            double clockSelect = 0.0;
+            double prescaler = 0.0;
+            double propagationSegment = 0.0;
+            double phaseSegment1 = 0.0;
+            double phaseSegment2 = 0.0;
+            double sjw = 0.0;
+            byte canbr0 = 0;
+            byte canbr1 = 0;
+            byte canbr2 = 0;
+            byte canbr3 = 0;
             if (_CANBR != 0.0)
             {
                 if (_CANBR < 12000.0)
                 {
-                    num = 10000000.0;
-                    num4 = 0.0;
+                    clock = 10000000.0;
+                    clockSelect = 0.0;
                 }
                 else
                 {
-                    num = 20000000.0;
-                    num4 = 1.0;
+                    clock = 20000000.0;
+                    clockSelect = 1.0;
                 }
-                if ((num % _CANBR) == 0.0)
+                if ((clock % _CANBR) == 0.0)
                 {
-                    num2 = num / _CANBR;
-                    num5 = 1.0;
-                    while (num5 < 65.0)
+                    clocksPerBit = clock / _CANBR;
+                    prescaler = 1.0;
+                    while (prescaler < 65.0)
                     {
-                        if ((((num2 / num5) >= 8.0) && ((num2 / num5) <= 25.0)) && ((num2 % num5) == 0.0))
+                        if ((((clocksPerBit / prescaler) >= 8.0) && ((clocksPerBit / prescaler) <= 25.0)) && ((clocksPerBit % prescaler) == 0.0))
                         {
-                            num3 = num2 / num5;
-                            num9 = 1.0;
-                            while (num9 < 5.0)
+                            timeQuanta = clocksPerBit / prescaler;
+                            sjw = 1.0;
+                            while (sjw < 5.0)
                             {
-                                num8 = 8.0;
-                                while (num8 > 0.0)
+                                phaseSegment2 = 8.0;
+                                while (phaseSegment2 > 0.0)
                                 {
-                                    if ((num8 - num9) >= 0.0)
+                                    if ((phaseSegment2 - sjw) >= 0.0)
                                     {
-                                        num7 = 8.0;
-                                        while (num7 > 0.0)
+                                        phaseSegment1 = 8.0;
+                                        while (phaseSegment1 > 0.0)
                                         {
-                                            num6 = ((num3 - 1.0) - num7) + num9;
-                                            num6 -= num8;
-                                            num6 -= num9;
-                                            if ((num6 > 0.0) && (num6 < 9.0))
+                                            propagationSegment = ((timeQuanta - 1.0) - phaseSegment1) + sjw;
+                                            propagationSegment -= phaseSegment2;
+                                            propagationSegment -= sjw;
+                                            if ((propagationSegment > 0.0) && (propagationSegment < 9.0))
                                             {
-                                                if (num4 == 0.0)
+                                                if (clockSelect == 0.0)
                                                 {
-                                                    num11 = 0;
+                                                    canbr0 = 0;
                                                 }
                                                 else
                                                 {
-                                                    num11 = 1;
+                                                    canbr0 = 1;
                                                 }
-                                                num12 = Convert.ToByte((Convert.ToByte(num5 - 1.0) << 1) & 0xff);
-                                                num13 = Convert.ToByte(((Convert.ToByte(num9 - 1.0) << 5) + (Convert.ToByte(num6 - 1.0) << 1)) & 0xff);
-                                                num14 = Convert.ToByte(((Convert.ToByte(num8 - 1.0) << 4) + (Convert.ToByte(num7 - 1.0) << 1)) & 0xff);
-                                                this.I_7530s_CalculateCANBR(num11, num12, num13, num14);
+                                                canbr1 = Convert.ToByte((Convert.ToByte(prescaler - 1.0) << 1) & 0xff);
+                                                canbr2 = Convert.ToByte(((Convert.ToByte(sjw - 1.0) << 5) + (Convert.ToByte(propagationSegment - 1.0) << 1)) & 0xff);
+                                                canbr3 = Convert.ToByte(((Convert.ToByte(phaseSegment2 - 1.0) << 4) + (Convert.ToByte(phaseSegment1 - 1.0) << 1)) & 0xff);
+                                                this.I_7530s_CalculateCANBR(canbr0, canbr1, canbr2, canbr3);
                                             }
-                                            num7 -= 1.0;
+                                            phaseSegment1 -= 1.0;
                                         }
                                     }
-                                    num8 -= 1.0;
+                                    phaseSegment2 -= 1.0;
                                 }
-                                num9 += 1.0;
+                                sjw += 1.0;
                             }
                         }
-                        num5 += 1.0;
+                        prescaler += 1.0;
                     }
                 }
                 else
                 {
-                    num2 = Math.Round(num / _CANBR);
-                    num5 = 1.0;
-                    while (num5 < 65.0)
+                    clocksPerBit = Math.Round(clock / _CANBR);
+                    prescaler = 1.0;
+                    while (prescaler < 65.0)
                     {
-                        if (((num2 / num5) >= 8.0) && ((num2 / num5) <= 25.0))
+                        if (((clocksPerBit / prescaler) >= 8.0) && ((clocksPerBit / prescaler) <= 25.0))
                         {
-                            num3 = Math.Round(num2 / num5);
-                            num9 = 1.0;
-                            while (num9 < 5.0)
+                            timeQuanta = Math.Round(clocksPerBit / prescaler);
+                            sjw = 1.0;
+                            while (sjw < 5.0)
                             {
-                                num8 = 8.0;
-                                while (num8 > 0.0)
+                                phaseSegment2 = 8.0;
+                                while (phaseSegment2 > 0.0)
                                 {
-                                    if ((num8 - num9) >= 0.0)
+                                    if ((phaseSegment2 - sjw) >= 0.0)
                                     {
-                                        num7 = 8.0;
-                                        while (num7 > 0.0)
+                                        phaseSegment1 = 8.0;
+                                        while (phaseSegment1 > 0.0)
                                         {
-                                            num6 = ((num3 - 1.0) - num7) + num9;
-                                            num6 -= num8;
-                                            num6 -= num9;
-                                            if ((num6 > 0.0) && (num6 < 9.0))
+                                            propagationSegment = ((timeQuanta - 1.0) - phaseSegment1) + sjw;
+                                            propagationSegment -= phaseSegment2;
+                                            propagationSegment -= sjw;
+                                            if ((propagationSegment > 0.0) && (propagationSegment < 9.0))
                                             {
-                                                if (num4 == 0.0)
+                                                if (clockSelect == 0.0)
                                                 {
-                                                    num11 = 0;
+                                                    canbr0 = 0;
                                                 }
                                                 else
                                                 {
-                                                    num11 = 1;
+                                                    canbr0 = 1;
                                                 }
-                                                num12 = Convert.ToByte((Convert.ToByte(num5 - 1.0) << 1) & 0xff);
-                                                num13 = Convert.ToByte(((Convert.ToByte(num9 - 1.0) << 5) + (Convert.ToByte(num6 - 1.0) << 1)) & 0xff);
-                                                num14 = Convert.ToByte(((Convert.ToByte(num8 - 1.0) << 4) + (Convert.ToByte(num7 - 1.0) << 1)) & 0xff);
-                                                this.I_7530s_CalculateCANBR(num11, num12, num13, num14);
+                                                canbr1 = Convert.ToByte((Convert.ToByte(prescaler - 1.0) << 1) & 0xff);
+                                                canbr2 = Convert.ToByte(((Convert.ToByte(sjw - 1.0) << 5) + (Convert.ToByte(propagationSegment - 1.0) << 1)) & 0xff);
+                                                canbr3 = Convert.ToByte(((Convert.ToByte(phaseSegment2 - 1.0) << 4) + (Convert.ToByte(phaseSegment1 - 1.0) << 1)) & 0xff);
+                                                this.I_7530s_CalculateCANBR(canbr0, canbr1, canbr2, canbr3);
                                             }
-                                            num7 -= 1.0;
+                                            phaseSegment1 -= 1.0;
                                         }
                                     }
-                                    num8 -= 1.0;
+                                    phaseSegment2 -= 1.0;
                                 }
-                                num9 += 1.0;
+                                sjw += 1.0;
                             }
                         }
-                        num5 += 1.0;
+                        prescaler += 1.0;
                     }
                 }
             }
