@@ -458,144 +458,144 @@ namespace CANModuleSetting
 
         private void tM_7530_CalculateCANBR(byte _CANBR0, byte _CANBR1, byte _CANBR2, byte _CANBR3)
         {
-            uint num = (Convert.ToUInt32(_CANBR0) << 8) + Convert.ToUInt32(_CANBR1);
-            num = (num << 8) + Convert.ToUInt32(_CANBR2);
-            num = (num << 8) + Convert.ToUInt32(_CANBR3);
-            double num2 = 48000000.0;
-            double num3 = 6.0;
-            double num4 = 0.0;
-            double num5 = 0.0;
-            double num6 = 0.0;
-            double num7 = 0.0;
-            double num9 = 0.0;
-            double num10 = 0.0;
-            double num11 = 0.0;
-            double num12 = 0.0;
-            num9 = (num & 0x3f) + 1;
-            num10 = ((num >> 6) & 3) + 1;
-            num4 = ((num >> 8) & 15) + 1;
-            num5 = ((num >> 12) & 7) + 1;
-            num6 = num4 + num5;
-            num11 = Math.Round((1.0 - (num5 / num6)) * 100.0, 2);
-            num6 += 1.0;
-            num7 = num6 * num9;
-            num12 = Math.Floor(num2 / num3 / num7);
-            this.DTCANBR.Rows.Add(new object[] { num12, num11, num10, "Selected", num.ToString("X8") });
+            uint register = (Convert.ToUInt32(_CANBR0) << 8) + Convert.ToUInt32(_CANBR1);
+            register = (register << 8) + Convert.ToUInt32(_CANBR2);
+            register = (register << 8) + Convert.ToUInt32(_CANBR3);
+            double clock = 48000000.0;
+            double clockDivider = 6.0;
+            double timeSegment1 = 0.0;
+            double timeSegment2 = 0.0;
+            double timeQuanta = 0.0;
+            double clocksPerBit = 0.0;
+            double prescaler = 0.0;
+            double sjw = 0.0;
+            double samplePoint = 0.0;
+            double baudRate = 0.0;
+            prescaler = (register & 0x3f) + 1;
+            sjw = ((register >> 6) & 3) + 1;
+            timeSegment1 = ((register >> 8) & 15) + 1;
+            timeSegment2 = ((register >> 12) & 7) + 1;
+            timeQuanta = timeSegment1 + timeSegment2;
+            samplePoint = Math.Round((1.0 - (timeSegment2 / timeQuanta)) * 100.0, 2);
+            timeQuanta += 1.0;
+            clocksPerBit = timeQuanta * prescaler;
+            baudRate = Math.Floor(clock / clockDivider / clocksPerBit);
+            this.DTCANBR.Rows.Add(new object[] { baudRate, samplePoint, sjw, "Selected", register.ToString("X8") });
         }
 
         private void tM_7530_CalculateCANBR(double _CANBR)
         {
-            double num = 48000000.0;
-            double num2 = 6.0;
-            double num3 = 0.0;
-            double num4 = 0.0;
-            double num5 = 0.0;
-            double num6 = 0.0;
-            double num8 = 1.0;
-            double num10 = 0.0;
-            uint num11 = 0;
+            double clock = 48000000.0;
+            double clockDivider = 6.0;
+            double firstTimeSegment1 = 0.0;
+            double timeSegment2 = 0.0;
+            double timeSegments = 0.0;
+            double clocksPerBit = 0.0;
+            double prescaler = 1.0;
+            double sjw = 0.0;
+            uint register = 0;
             if (_CANBR != 0.0)
             {
-                num6 = Math.Floor(num / _CANBR / num2);
-                num8 = 1.0;
-                while (num8 < 32.0)
+                clocksPerBit = Math.Floor(clock / _CANBR / clockDivider);
+                prescaler = 1.0;
+                while (prescaler < 32.0)
                 {
-                    if ((num6 % num8) == 0.0)
+                    if ((clocksPerBit % prescaler) == 0.0)
                     {
-                        if (num8 > (num6 / num8))
+                        if (prescaler > (clocksPerBit / prescaler))
                         {
                             return;
                         }
-                        num5 = num6 / num8;
-                        num5 -= 1.0;
-                        num3 = Math.Ceiling(num5 / 2.0);
-                        for (int i = 0; i < (num5 - 1.0); i++)
+                        timeSegments = clocksPerBit / prescaler;
+                        timeSegments -= 1.0;
+                        firstTimeSegment1 = Math.Ceiling(timeSegments / 2.0);
+                        for (int i = 0; i < (timeSegments - 1.0); i++)
                         {
-                            if (((num3 + i) < 17.0) && ((num3 + i) > 1.0))
+                            if (((firstTimeSegment1 + i) < 17.0) && ((firstTimeSegment1 + i) > 1.0))
                             {
                                 Console.WriteLine("--");
-                                num4 = num5 - (num3 + i);
-                                if (num4 < 9.0)
+                                timeSegment2 = timeSegments - (firstTimeSegment1 + i);
+                                if (timeSegment2 < 9.0)
                                 {
-                                    num10 = 1.0;
-                                    int num13 = 0;
-                                    while (num13 < 3)
+                                    sjw = 1.0;
+                                    int j = 0;
+                                    while (j < 3)
                                     {
-                                        num11 = ((Convert.ToUInt32(num4) - 1) & 7);
-                                        num11 = (num11 << 12) + (((Convert.ToUInt32(num3 + i) - 1) & 15) << 8);
-                                        num11 += ((Convert.ToUInt32(num10) - 1) & 3) << 6;
-                                        num11 += ((Convert.ToUInt32(num8) - 1) & 0x3f);
-                                        this.tM_7530_CalculateCANBR(0, 0, Convert.ToByte((num11 >> 8) & 0xff), Convert.ToByte(num11 & 0xff));
-                                        num10 += 1.0;
-                                        num13++;
+                                        register = ((Convert.ToUInt32(timeSegment2) - 1) & 7);
+                                        register = (register << 12) + (((Convert.ToUInt32(firstTimeSegment1 + i) - 1) & 15) << 8);
+                                        register += ((Convert.ToUInt32(sjw) - 1) & 3) << 6;
+                                        register += ((Convert.ToUInt32(prescaler) - 1) & 0x3f);
+                                        this.tM_7530_CalculateCANBR(0, 0, Convert.ToByte((register >> 8) & 0xff), Convert.ToByte(register & 0xff));
+                                        sjw += 1.0;
+                                        j++;
                                     }
                                 }
-                                if (num4 == 1.0)
+                                if (timeSegment2 == 1.0)
                                 {
                                     break;
                                 }
                             }
                         }
                     }
-                    num8 += 1.0;
+                    prescaler += 1.0;
                 }
             }
         }
 
         private void tM_7530_CalculateCANBR2(double _CANBR)
         {
-            double num = 48000000.0;
-            double num2 = 6.0;
-            double num3 = 0.0;
-            double num4 = 0.0;
-            double num5 = 0.0;
-            double num6 = 0.0;
-            double num8 = 1.0;
-            double num10 = 0.0;
-            uint num11 = 0;
+            double clock = 48000000.0;
+            double clockDivider = 6.0;
+            double firstTimeSegment1 = 0.0;
+            double timeSegment2 = 0.0;
+            double timeSegments = 0.0;
+            double clocksPerBit = 0.0;
+            double prescaler = 1.0;
+            double sjw = 0.0;
+            uint register = 0;
             if (_CANBR != 0.0)
             {
-                num6 = Math.Floor(num / _CANBR / num2);
-                num8 = 1.0;
-                while (num8 < 32.0)
+                clocksPerBit = Math.Floor(clock / _CANBR / clockDivider);
+                prescaler = 1.0;
+                while (prescaler < 32.0)
                 {
-                    if ((num6 % num8) != 0.0)
+                    if ((clocksPerBit % prescaler) != 0.0)
                     {
-                        if (num8 > (num6 / num8))
+                        if (prescaler > (clocksPerBit / prescaler))
                         {
                             return;
                         }
-                        num5 = num6 / num8;
-                        num5 -= 1.0;
-                        num3 = Math.Ceiling(num5 / 2.0);
-                        for (int i = 0; i < (num5 - 1.0); i++)
+                        timeSegments = clocksPerBit / prescaler;
+                        timeSegments -= 1.0;
+                        firstTimeSegment1 = Math.Ceiling(timeSegments / 2.0);
+                        for (int i = 0; i < (timeSegments - 1.0); i++)
                         {
-                            if (((num3 + i) < 17.0) && ((num3 + i) > 1.0))
+                            if (((firstTimeSegment1 + i) < 17.0) && ((firstTimeSegment1 + i) > 1.0))
                             {
-                                num4 = num5 - (num3 + i);
-                                if ((num4 < 9.0) && (num4 >= 1.0))
+                                timeSegment2 = timeSegments - (firstTimeSegment1 + i);
+                                if ((timeSegment2 < 9.0) && (timeSegment2 >= 1.0))
                                 {
-                                    num10 = 1.0;
-                                    int num13 = 0;
-                                    while (num13 < 3)
+                                    sjw = 1.0;
+                                    int j = 0;
+                                    while (j < 3)
                                     {
-                                        num11 = ((Convert.ToUInt32(num4) - 1) & 7);
-                                        num11 = (num11 << 12) + (((Convert.ToUInt32(num3 + i) - 1) & 15) << 8);
-                                        num11 += ((Convert.ToUInt32(num10) - 1) & 3) << 6;
-                                        num11 += ((Convert.ToUInt32(num8) - 1) & 0x3f);
-                                        this.tM_7530_CalculateCANBR(0, 0, Convert.ToByte((num11 >> 8) & 0xff), Convert.ToByte(num11 & 0xff));
-                                        num10 += 1.0;
-                                        num13++;
+                                        register = ((Convert.ToUInt32(timeSegment2) - 1) & 7);
+                                        register = (register << 12) + (((Convert.ToUInt32(firstTimeSegment1 + i) - 1) & 15) << 8);
+                                        register += ((Convert.ToUInt32(sjw) - 1) & 3) << 6;
+                                        register += ((Convert.ToUInt32(prescaler) - 1) & 0x3f);
+                                        this.tM_7530_CalculateCANBR(0, 0, Convert.ToByte((register >> 8) & 0xff), Convert.ToByte(register & 0xff));
+                                        sjw += 1.0;
+                                        j++;
                                     }
                                 }
-                                if (num4 == 1.0)
+                                if (timeSegment2 == 1.0)
                                 {
                                     break;
                                 }
                             }
                         }
                     }
-                    num8 += 1.0;
+                    prescaler += 1.0;
                 }
             }
         }
